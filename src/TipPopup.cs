@@ -390,15 +390,14 @@ namespace Library {
 									case "COLOR":
 										TestCount(parms, 4);
 
-										// Colour values are clamped to 0..255. Color.FromArgb
-										// takes alpha first, so the fourth value is used as blue
-										// and the first as alpha.
+										// Colour values (red, green, blue, alpha) are clamped to
+										// 0..255.
 										r = Math.Min(255, Math.Max(0, GetInt32(parms, 1)));
 										gg= Math.Min(255, Math.Max(0, GetInt32(parms, 2)));
 										b = Math.Min(255, Math.Max(0, GetInt32(parms, 3)));
 										a = Math.Min(255, Math.Max(0, GetInt32(parms, 4)));
 
-										d_color = Color.FromArgb(r, gg, b, a);
+										d_color = Color.FromArgb(a, r, gg, b);
 
 										break;
 									case "SHADOW":
