@@ -21,10 +21,8 @@ namespace Library {
 
 			BitmapData bd = b.LockBits(new Rectangle(0, 0, b.Width, b.Height), ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
 
-			// Rows are copied one by one, since the stride may be longer than a row.
-			for(int y = 0; y < b.Height; y++) {
-				Marshal.Copy(bits, y * row, new IntPtr(bd.Scan0.ToInt64() + (long) y * bd.Stride), row);
-			}
+			// Rows of 32-bit pixels need no padding, so the stride is the row length and the data is copied in one step.
+			Marshal.Copy(bits, 0, bd.Scan0, bits.Length);
 
 			b.UnlockBits(bd);
 		}
