@@ -45,6 +45,18 @@ namespace Library.Tests {
 			return b;
 		}
 
+		private bool PaintedHas(Func<Color, bool> match) {
+			Bitmap b = Painted();
+			for(int x = 0; x < b.Width; x++) {
+				for(int y = 0; y < b.Height; y++) {
+					if(match(b.GetPixel(x, y))) {
+						return true;
+					}
+				}
+			}
+			return false;
+		}
+
 		private Size Measure(string text) {
 			tip.DisplayOn(false, owner, text, 0, 0);
 			Size s = Window("TheInfo").Size;
@@ -152,15 +164,7 @@ namespace Library.Tests {
 		[Fact]
 		public void ColorTakesRedGreenBlueAlpha() {
 			tip.DisplayOn(false, owner, "~COLOR,255,0,0,255~~FONT,Arial,30,true,false,false~MM", 0, 0);
-			Bitmap b = Painted();
-			bool red = false;
-			for(int x = 0; x < b.Width; x++) {
-				for(int y = 0; y < b.Height; y++) {
-					Color c = b.GetPixel(x, y);
-					red |= c.R > 200 && c.G < 60 && c.B < 60;
-				}
-			}
-			Assert.True(red);
+			Assert.True(PaintedHas(c => c.R > 200 && c.G < 60 && c.B < 60));
 		}
 
 		[Fact]
@@ -172,6 +176,7 @@ namespace Library.Tests {
 			Size s = Measure("ab~LINK,Go there,target-1~");
 			tip.DisplayOn(false, owner, "ab~LINK,Go there,target-1~", 0, 0);
 			Form info = Window("TheInfo");
+			Assert.True(PaintedHas(c => c.ToArgb() == SystemColors.HotTrack.ToArgb()));
 
 			Click(info, "OnMouseMove", s.Width - 8, 10);
 			Assert.Equal(Cursors.Hand, info.Cursor);
