@@ -162,9 +162,14 @@ namespace Library.Tests {
 		}
 
 		[Fact]
-		public void ColorTakesRedGreenBlueAlpha() {
+		public void ColorTakesRedGreenBlueAlphaAndShadowDarkensBelow() {
 			tip.DisplayOn(false, owner, "~COLOR,255,0,0,255~~FONT,Arial,30,true,false,false~MM", 0, 0);
 			Assert.True(PaintedHas(c => c.R > 200 && c.G < 60 && c.B < 60));
+
+			// Red text on red: only a shadow gives a darker red.
+			tip.ColorBack = Color.Red;
+			tip.DisplayOn(false, owner, "~SHADOW,true~~COLOR,255,0,0,255~~FONT,Arial,30,true,false,false~MM", 0, 0);
+			Assert.True(PaintedHas(c => c.R < 230 && c.G < 30));
 		}
 
 		[Fact]
