@@ -178,9 +178,9 @@ namespace Library.Tests {
 			tip.LinkClick += delegate(string link) {
 				clicked.Add(link);
 			};
-			Size s = Measure("ab~LINK,Go there,target-1~");
 			tip.DisplayOn(false, owner, "ab~LINK,Go there,target-1~", 0, 0);
 			Form info = Window("TheInfo");
+			Size s = info.Size;
 			Assert.True(PaintedHas(c => c.ToArgb() == SystemColors.HotTrack.ToArgb()));
 
 			Click(info, "OnMouseMove", s.Width - 8, 10);
