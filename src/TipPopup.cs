@@ -39,7 +39,11 @@ namespace Library {
 		/// Clear the Tip Popup from the screen [destructor]
 		/// </summary>
 		~TipPopup() {
-			DisplayOff();
+			// The finalizer runs on its own thread, so the windows and the timer are left to the
+			// thread that created them.
+			if(!TheInfo.InvokeRequired) {
+				DisplayOff();
+			}
 		}
 
 		/// <summary>@en
@@ -95,9 +99,13 @@ namespace Library {
 			// is drawn.
 			Bitmap b0 = new Bitmap(1, 1);
 			Graphics g0 = Graphics.FromImage(b0);
-			Size s0 = MakeDisplay(g0, false, the_text);
-			g0.Dispose();
-			b0.Dispose();
+			Size s0;
+			try {
+				s0 = MakeDisplay(g0, false, the_text);
+			} finally {
+				g0.Dispose();
+				b0.Dispose();
+			}
 
 			TheShadow.Owner = the_form;
 			TheInfo.Owner = the_form;
@@ -130,9 +138,13 @@ namespace Library {
 
 			Bitmap b0 = new Bitmap(1, 1);
 			Graphics g0 = Graphics.FromImage(b0);
-			Size s0 = MakeDisplay(g0, false, the_text);
-			g0.Dispose();
-			b0.Dispose();
+			Size s0;
+			try {
+				s0 = MakeDisplay(g0, false, the_text);
+			} finally {
+				g0.Dispose();
+				b0.Dispose();
+			}
 
 			TheShadow.Owner = the_form;
 			TheInfo.Owner = the_form;
@@ -450,11 +462,13 @@ namespace Library {
 										// The width and height given must match the image data
 										// that is decoded into the bitmap.
 										Bitmap b0 = new Bitmap(zz6, zz7);
-										Imaging.BitsFromBase64(b0, zz8);
+										try {
+											Imaging.BitsFromBase64(b0, zz8);
 
-										DisplayImage(g, show, b0, ref t_size, ref t_pos, d_shadow, scale);
-
-										b0.Dispose();
+											DisplayImage(g, show, b0, ref t_size, ref t_pos, d_shadow, scale);
+										} finally {
+											b0.Dispose();
+										}
 									
 										break;
 									case "IMAGE":
@@ -877,7 +891,9 @@ namespace Library {
 			////////////////////////////////////////
 
 			~TipForm() {
-				DisplayOff();
+				if(!InvokeRequired) {
+					DisplayOff();
+				}
 			}
 
 			////////////////////////////////////////
