@@ -97,21 +97,21 @@ namespace Library {
 
 			// Measures on a 1x1 bitmap with show false, so only the size is computed and nothing
 			// is drawn.
-			Bitmap b0 = new Bitmap(1, 1);
-			Graphics g0 = Graphics.FromImage(b0);
-			Size s0;
+			Bitmap measure_bitmap = new Bitmap(1, 1);
+			Graphics measure_graphics = Graphics.FromImage(measure_bitmap);
+			Size t_size;
 			try {
-				s0 = MakeDisplay(g0, false, the_text);
+				t_size = MakeDisplay(measure_graphics, false, the_text);
 			} finally {
-				g0.Dispose();
-				b0.Dispose();
+				measure_graphics.Dispose();
+				measure_bitmap.Dispose();
 			}
 
 			TheShadow.Owner = the_form;
 			TheInfo.Owner = the_form;
 
-			TheShadow.Area(x_pos + p_shadow, y_pos + p_shadow, s0.Width, s0.Height);
-			TheInfo.Area(x_pos, y_pos, s0.Width, s0.Height);
+			TheShadow.Area(x_pos + p_shadow, y_pos + p_shadow, t_size.Width, t_size.Height);
+			TheInfo.Area(x_pos, y_pos, t_size.Width, t_size.Height);
 
 			if(fade) {
 				StackPush(new TaskItem((int) t_on, (int) TaskType.TASK_FADE_IN));
@@ -136,21 +136,21 @@ namespace Library {
 			DisplayOff();
 			the_text = text;
 
-			Bitmap b0 = new Bitmap(1, 1);
-			Graphics g0 = Graphics.FromImage(b0);
-			Size s0;
+			Bitmap measure_bitmap = new Bitmap(1, 1);
+			Graphics measure_graphics = Graphics.FromImage(measure_bitmap);
+			Size t_size;
 			try {
-				s0 = MakeDisplay(g0, false, the_text);
+				t_size = MakeDisplay(measure_graphics, false, the_text);
 			} finally {
-				g0.Dispose();
-				b0.Dispose();
+				measure_graphics.Dispose();
+				measure_bitmap.Dispose();
 			}
 
 			TheShadow.Owner = the_form;
 			TheInfo.Owner = the_form;
 
-			TheShadow.Area(x_pos + p_shadow, y_pos + p_shadow, s0.Width, s0.Height);
-			TheInfo.Area(x_pos, y_pos, s0.Width, s0.Height);
+			TheShadow.Area(x_pos + p_shadow, y_pos + p_shadow, t_size.Width, t_size.Height);
+			TheInfo.Area(x_pos, y_pos, t_size.Width, t_size.Height);
 
 			if(fade) {
 				StackPush(new TaskItem(0, (int) TaskType.TASK_FADE_IN));
@@ -353,8 +353,8 @@ namespace Library {
 
 								// Code names are matched without regard to case or surrounding
 								// spaces.
-								string zz = ((string) parms[0]).Trim().ToUpper();
-								switch(zz) {
+								string code = ((string) parms[0]).Trim().ToUpper();
+								switch(code) {
 									case "SCALE":
 										TestCount(parms, 1);
 
@@ -374,15 +374,15 @@ namespace Library {
 									case "XTAB":
 										TestCount(parms, 1);
 
-										int zz0 = GetInt32(parms, 1);
-										t_pos.X = p_indent + (int) ((float) zz0 * scale);
+										int x_tab = GetInt32(parms, 1);
+										t_pos.X = p_indent + (int) ((float) x_tab * scale);
 
 										break;
 									case "YTAB":
 										TestCount(parms, 1);
 
-										int zz1 = GetInt32(parms, 1);
-										if(zz1 < 0) {
+										int y_tab = GetInt32(parms, 1);
+										if(y_tab < 0) {
 											if(t_size.Height == 0) {
 												t_pos.Y = p_indent;
 											} else {
@@ -393,9 +393,9 @@ namespace Library {
 												t_pos.Y = t_size.Height - p_indent;
 											}
 
-											t_pos.Y += (int) ((Math.Abs(zz1) - 1) * scale);
+											t_pos.Y += (int) ((Math.Abs(y_tab) - 1) * scale);
 										} else {
-											t_pos.Y = p_indent + (int) ((float) zz1 * scale);
+											t_pos.Y = p_indent + (int) ((float) y_tab * scale);
 										}
 
 										break;
@@ -431,22 +431,22 @@ namespace Library {
 									case "LINK":
 										TestCount(parms, 2);
 
-										string zz2 = ((string) parms[1]).Trim();
-										string zz3 = ((string) parms[2]).Trim();
+										string link_text = ((string) parms[1]).Trim();
+										string link_target = ((string) parms[2]).Trim();
 
 										// The start position is kept before drawing, because
 										// DisplayText moves t_pos past the link text.
-										int zzz4 = t_pos.X;
-										int zzz5 = t_pos.Y;
+										int link_x = t_pos.X;
+										int link_y = t_pos.Y;
 										
-										Color bi = Color.FromKnownColor(KnownColor.HotTrack);
+										Color link_color = Color.FromKnownColor(KnownColor.HotTrack);
 
-										Size z4 = DisplayText(g, show, zz2, ref t_size, ref t_pos, bi, false, f_name, f_size, false, true, false, scale);
+										Size link_size = DisplayText(g, show, link_text, ref t_size, ref t_pos, link_color, false, f_name, f_size, false, true, false, scale);
 										
 										// The hit area uses the unscaled draw position and the
 										// measured size of the link text, so clicks match what was
 										// drawn.
-										LinkItem li = new LinkItem(new Rectangle(zzz4, zzz5, z4.Width, z4.Height), zz3);
+										LinkItem li = new LinkItem(new Rectangle(link_x, link_y, link_size.Width, link_size.Height), link_target);
 										
 										link_list.Add(li);
 										
@@ -454,36 +454,36 @@ namespace Library {
 									case "IMAGEDATA":
 										TestCount(parms, 3);
 										
-										int zz6 = GetInt32(parms, 1);
-										int zz7 = GetInt32(parms, 2);
+										int image_width = GetInt32(parms, 1);
+										int image_height = GetInt32(parms, 2);
 										
-										string zz8 = ((string) parms[3]).Trim();
+										string image_data = ((string) parms[3]).Trim();
 										
 										// The width and height given must match the image data
 										// that is decoded into the bitmap.
-										Bitmap b0 = new Bitmap(zz6, zz7);
+										Bitmap data_bitmap = new Bitmap(image_width, image_height);
 										try {
-											Imaging.BitsFromBase64(b0, zz8);
+											Imaging.BitsFromBase64(data_bitmap, image_data);
 
-											DisplayImage(g, show, b0, ref t_size, ref t_pos, d_shadow, scale);
+											DisplayImage(g, show, data_bitmap, ref t_size, ref t_pos, d_shadow, scale);
 										} finally {
-											b0.Dispose();
+											data_bitmap.Dispose();
 										}
 									
 										break;
 									case "IMAGE":
 										TestCount(parms, 1);
 
-										string zz9 = ((string) parms[1]).Trim();
+										string image_path = ((string) parms[1]).Trim();
 										
 										// The parameter is passed to the Bitmap constructor as a
 										// file path, and the file is loaded on every measure and
 										// paint pass.
-										Bitmap b1 = new Bitmap(zz9);
+										Bitmap file_bitmap = new Bitmap(image_path);
 
-										DisplayImage(g, show, b1, ref t_size, ref t_pos, d_shadow, scale);
+										DisplayImage(g, show, file_bitmap, ref t_size, ref t_pos, d_shadow, scale);
 
-										b1.Dispose();
+										file_bitmap.Dispose();
 
 										break;
 
@@ -535,20 +535,20 @@ namespace Library {
 			Size sz = Size.Empty;
 
 			if(word.Length > 0) {
-				FontStyle xx = FontStyle.Regular;
+				FontStyle f_style = FontStyle.Regular;
 				if(f_bold) {
-					xx |= FontStyle.Bold;
+					f_style |= FontStyle.Bold;
 				}
 				if(f_under) {
-					xx |= FontStyle.Underline;
+					f_style |= FontStyle.Underline;
 				}
 				if(f_italic) {
-					xx |= FontStyle.Italic;
+					f_style |= FontStyle.Italic;
 				}
 
 				// The font size is in pixels, so scale works directly on screen size; a scale of
 				// zero or less makes Font throw.
-				Font f = new Font(f_name, ((float) f_size)*scale, xx, GraphicsUnit.Pixel, 0);
+				Font f = new Font(f_name, ((float) f_size)*scale, f_style, GraphicsUnit.Pixel, 0);
 
 				sz = g.MeasureString(word, f).ToSize();
 

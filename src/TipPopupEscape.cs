@@ -23,17 +23,17 @@ namespace Library {
 		public static string In(string t) {
 			string tt = string.Empty;
 
-			bool p = false;
+			bool chr_escape = false;
 
 			// Any character after an underscore is kept as is; a trailing lone underscore is
 			// dropped.
 			for(int i = 0; i < t.Length; i++) {
 				char c = t[i];
-				if(!p && c == '_') {
-					p = true;
+				if(!chr_escape && c == '_') {
+					chr_escape = true;
 				} else {
 					tt += c;
-					p = false;
+					chr_escape = false;
 				}
 			}
 
