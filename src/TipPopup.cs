@@ -114,13 +114,13 @@ namespace Library {
 			TheInfo.Area(x_pos, y_pos, t_size.Width, t_size.Height);
 
 			if(fade) {
-				StackPush(new TaskItem((int) t_on, (int) TaskType.TASK_FADE_IN));
+				StackPush(new TaskItem(t_on, (int) TaskType.TASK_FADE_IN));
 				// TaskItem waits are run one after another, so the off delay counts from when the
 				// on task finishes. For example t_on 10 and t_off 40 leave 30 ticks between them.
-				StackPush(new TaskItem((int) t_off-t_on, (int) TaskType.TASK_FADE_OUT));
+				StackPush(new TaskItem(t_off-t_on, (int) TaskType.TASK_FADE_OUT));
 			} else {
-				StackPush(new TaskItem((int) t_on, (int) TaskType.TASK_DISPON));
-				StackPush(new TaskItem((int) t_off-t_on, (int) TaskType.TASK_DISPOFF));
+				StackPush(new TaskItem(t_on, (int) TaskType.TASK_DISPON));
+				StackPush(new TaskItem(t_off-t_on, (int) TaskType.TASK_DISPOFF));
 			}
 		}
 
@@ -375,7 +375,7 @@ namespace Library {
 										TestCount(parms, 1);
 
 										int x_tab = GetInt32(parms, 1);
-										t_pos.X = p_indent + (int) ((float) x_tab * scale);
+										t_pos.X = p_indent + (int) (x_tab * scale);
 
 										break;
 									case "YTAB":
@@ -395,7 +395,7 @@ namespace Library {
 
 											t_pos.Y += (int) ((Math.Abs(y_tab) - 1) * scale);
 										} else {
-											t_pos.Y = p_indent + (int) ((float) y_tab * scale);
+											t_pos.Y = p_indent + (int) (y_tab * scale);
 										}
 
 										break;
@@ -425,7 +425,7 @@ namespace Library {
 										// Line height is 120 percent of the scaled font size. For
 										// example size 12 at scale 1.5 gives 18, and then 21
 										// pixels.
-										t_pos.Y += ((int) ((float) f_size * scale) * 120) / 100;
+										t_pos.Y += ((int) (f_size * scale) * 120) / 100;
 
 										break;
 									case "LINK":
@@ -548,7 +548,7 @@ namespace Library {
 
 				// The font size is in pixels, so scale works directly on screen size; a scale of
 				// zero or less makes Font throw.
-				Font f = new Font(f_name, ((float) f_size)*scale, f_style, GraphicsUnit.Pixel, 0);
+				Font f = new Font(f_name, f_size*scale, f_style, GraphicsUnit.Pixel, 0);
 
 				sz = g.MeasureString(word, f).ToSize();
 
@@ -556,16 +556,15 @@ namespace Library {
 					if(d_shadow) {
 						// The text shadow offset is 5 percent of the scaled font size, and at
 						// least 1 pixel.
-						int sh = Math.Max(1, (int) ((float) f_size * scale * 0.05f));
+						int sh = Math.Max(1, (int) (f_size * scale * 0.05f));
 
-						Color sc = Color.FromArgb(64, Color.Black);
-						Brush sb = new SolidBrush(sc);
-						g.DrawString(word, f, sb, (float) (t_pos.X + sh), (float) (t_pos.Y + sh));
+						Brush sb = new SolidBrush(Color.FromArgb(64, Color.Black));
+						g.DrawString(word, f, sb, t_pos.X + sh, t_pos.Y + sh);
 						sb.Dispose();
 					}
 
 					Brush b = new SolidBrush(d_color);
-					g.DrawString(word, f, b, (float) t_pos.X, (float) t_pos.Y);
+					g.DrawString(word, f, b, t_pos.X, t_pos.Y);
 					b.Dispose();
 				}
 
@@ -585,7 +584,7 @@ namespace Library {
 		private Size DisplayImage(Graphics g, bool show, Bitmap b, ref Size t_size, ref Point t_pos, bool d_shadow, float scale) {
 			// Images are scaled with the current SCALE value, and the result is truncated to whole
 			// pixels.
-			Size t0 = new Size((int) ((float) b.Width*scale), (int) ((float) b.Height*scale));
+			Size t0 = new Size((int) (b.Width*scale), (int) (b.Height*scale));
 			
 			if(show) {
 				Rectangle r = new Rectangle(t_pos, t0);
@@ -596,8 +595,7 @@ namespace Library {
 					Rectangle rr = new Rectangle(r.X, r.Y, r.Width, r.Height);
 					rr.Offset(sh, sh);
 
-					Color c = Color.FromArgb(64, Color.Black);
-					Brush brSh = new SolidBrush(c);
+					Brush brSh = new SolidBrush(Color.FromArgb(64, Color.Black));
 				
 					g.FillRectangle(brSh, rr);
 
@@ -733,9 +731,7 @@ namespace Library {
 			int x = f.ClientSize.Width;
 			int y = f.ClientSize.Height;
 
-			Color c = Color.Black;
-
-			Brush b = new SolidBrush(c);
+			Brush b = new SolidBrush(Color.Black);
 
 			e.Graphics.FillRectangle(b, 0, 0, x, y);
 
