@@ -584,10 +584,10 @@ namespace Library {
 		private Size DisplayImage(Graphics g, bool show, Bitmap b, ref Size t_size, ref Point t_pos, bool d_shadow, float scale) {
 			// Images are scaled with the current SCALE value, and the result is truncated to whole
 			// pixels.
-			Size t0 = new Size((int) (b.Width*scale), (int) (b.Height*scale));
+			Size image_size = new Size((int) (b.Width*scale), (int) (b.Height*scale));
 			
 			if(show) {
-				Rectangle r = new Rectangle(t_pos, t0);
+				Rectangle r = new Rectangle(t_pos, image_size);
 
 				if(d_shadow) {
 					int sh = 4;
@@ -605,12 +605,12 @@ namespace Library {
 				g.DrawImage(b, r, 0, 0, b.Width, b.Height, GraphicsUnit.Pixel);
 			}
 
-			t_size.Width  = Math.Max(t_size.Width,  t_pos.X + t0.Width + p_indent);
-			t_size.Height = Math.Max(t_size.Height, t_pos.Y + t0.Height + p_indent);
+			t_size.Width  = Math.Max(t_size.Width,  t_pos.X + image_size.Width + p_indent);
+			t_size.Height = Math.Max(t_size.Height, t_pos.Y + image_size.Height + p_indent);
 
-			t_pos.X += t0.Width;
+			t_pos.X += image_size.Width;
 
-			return t0;
+			return image_size;
 		}
 
 		public event EventTipPopupLinkClick LinkClick;
